@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using OfficeOpenXml;
+using OfficeOpenXml.Drawing.Chart;
+
+namespace AgentOutputCompiler
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            int counter = 2;
+            FileInfo outputFile = null;
+            // Tries "Agent Comparison.xlsx" first, then "(2)", "(3)" and so on until a name is
+            // free in the working folder.
+            do
+            {
+                if (outputFile == null)
+                    outputFile = new FileInfo("Agent Comparison.xlsx");
+                else
+                    outputFile = new FileInfo($"Agent Comparison ({counter++}).xlsx");
+            } while (outputFile.Exists);
+
+            using (var package = new ExcelPackage())
+            {
+                var ranges = new List<ExcelNamedRange>();
+                
+                // Added before any data sheet so the chart is the first tab.
+                var chartsWorksheet = package.Workbook.Worksheets.Add("Charts");
+                var chart = chartsWorksheet.Drawings.AddChart("TestChart", eChartType.LineMarkers);
+                chart.To.Row = 35;
+                chart.To.Column = 26;
+                
+                int fileCounter = 1;
+                foreach (var file in Directory.EnumerateFiles(".", "*.csv"))
+                {
+                    var file2 = new FileInfo(file);
+                    var worksheet = package.Workbook.Worksheets.Add($"file {fileCounter++}");
+
+                    // The file name goes in E1 before the CSV is read, so a CSV value in row 1,
+                    // column 5 overwrites it.
+                    worksheet.Cells[1, 5].Value = file2.Name;
+
+                    var text = File.ReadAllLines(file);
+                    int lineCounter = 1;
+                    foreach (var line in text)
+                    {
+                        int columnCounter = 1;
+                        foreach (var column in line.Split(','))
+                        {
+                            // A field starting with "=" is stored as a formula.
+                            if (column.StartsWith("="))
+                                worksheet.Cells[lineCounter, columnCounter].Formula = column;
+                            else
+                            {
+                                // Numbers are parsed with the current culture.
+                                if (double.TryParse(column, out double result))
+                                    worksheet.Cells[lineCounter, columnCounter].Value = result;
+                                else
+                                    worksheet.Cells[lineCounter, columnCounter].Value = column;
+                            }
+                            columnCounter++;
+                        }
+                        lineCounter++;
+                    }
+
+                    var startColumn = 3;
+                    // An empty CSV leaves Dimension null, and this line then throws.
+                    var to = worksheet.Dimension.End.Column;
+                    // After 20 lines lineCounter is 21, so this selects row 19.
+                    lineCounter -= 2;
+                    var x = new ExcelAddress(lineCounter, startColumn, lineCounter, to);
+                    var y = new ExcelAddress(15, startColumn, 15, to);
+
+                    // The first range supplies the plotted values and row 15 supplies the
+                    // categories. Each range is named after its file.
+                    var serie = chart.Series.Add(
+                        package.Workbook.Names.Add($"{file2.Name}RANGE", worksheet.Cells[x.Address]),
+                        package.Workbook.Names.Add($"{file2.Name}SERIES", worksheet.Cells[y.Address])
+                    );
+                    serie.Header = $"{file2.Name} : {worksheet.Name}";
+                }
+
+                package.SaveAs(outputFile);
+            }
+
+            // Opens the workbook with the program associated with .xlsx.
+            Process.Start(outputFile.FullName);
+        }
+
+    }
+}
