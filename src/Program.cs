@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using OfficeOpenXml;
 using OfficeOpenXml.Drawing.Chart;
@@ -55,8 +56,8 @@ namespace AgentOutputCompiler
                                 worksheet.Cells[lineCounter, columnCounter].Formula = column;
                             else
                             {
-                                // Numbers are parsed with the current culture.
-                                if (double.TryParse(column, out double result))
+                                // Numbers are parsed with the invariant culture, so "16.5" is 16.5 everywhere.
+                                if (double.TryParse(column, NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                                     worksheet.Cells[lineCounter, columnCounter].Value = result;
                                 else
                                     worksheet.Cells[lineCounter, columnCounter].Value = column;
@@ -69,8 +70,8 @@ namespace AgentOutputCompiler
                     var startColumn = 3;
                     // An empty CSV leaves Dimension null, and this line then throws.
                     var to = worksheet.Dimension.End.Column;
-                    // After 20 lines lineCounter is 21, so this selects row 19.
-                    lineCounter -= 2;
+                    // After 20 lines lineCounter is 21, so this selects row 20, the last.
+                    lineCounter -= 1;
                     var x = new ExcelAddress(lineCounter, startColumn, lineCounter, to);
                     var y = new ExcelAddress(15, startColumn, 15, to);
 
@@ -86,8 +87,8 @@ namespace AgentOutputCompiler
                 package.SaveAs(outputFile);
             }
 
-            // Opens the workbook with the program associated with .xlsx.
-            Process.Start(outputFile.FullName);
+            // Opens the workbook with the program associated with .xlsx, through the shell.
+            Process.Start(new ProcessStartInfo(outputFile.FullName) { UseShellExecute = true });
         }
 
     }
