@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using OfficeOpenXml;
 using OfficeOpenXml.Drawing.Chart;
 
@@ -77,9 +78,12 @@ namespace AgentOutputCompiler
 
                     // The first range supplies the plotted values and row 15 supplies the
                     // categories. Each range is named after its file.
+                    // "_" stands for each character that a name can't hold, and goes before a first
+                    // character that can't start one.
+                    var name = Regex.Replace(file2.Name, @"^(?=[^\p{L}_])|[^\w.]", "_");
                     var serie = chart.Series.Add(
-                        package.Workbook.Names.Add($"{file2.Name}RANGE", worksheet.Cells[x.Address]),
-                        package.Workbook.Names.Add($"{file2.Name}SERIES", worksheet.Cells[y.Address])
+                        package.Workbook.Names.Add($"{name}RANGE", worksheet.Cells[x.Address]),
+                        package.Workbook.Names.Add($"{name}SERIES", worksheet.Cells[y.Address])
                     );
                     serie.Header = $"{file2.Name} : {worksheet.Name}";
                 }

@@ -40,7 +40,7 @@ namespace AgentOutputCompiler.Tests
         {
             var folder = RunIn(Folder(
                 ("one.csv", Csv("t,text,1.5,=C16*2,3", "t,t,4,5,6")),
-                ("two.csv", Csv("t,t,7,8,9", "t,t,1,2,3", "t,t,10,11,12"))));
+                ("2 two.csv", Csv("t,t,7,8,9", "t,t,1,2,3", "t,t,10,11,12"))));
 
             using var package = Open(folder);
             Assert.Equal(new[] { "Charts", "file 1", "file 2" }, package.Workbook.Worksheets.Select(s => s.Name));
@@ -53,11 +53,12 @@ namespace AgentOutputCompiler.Tests
                 var parts = serie.Header.Split(" : ");
                 var sheet = package.Workbook.Worksheets[parts[1]];
                 var last = parts[0] == "one.csv" ? 17 : 18;
+                var name = last == 17 ? "one.csv" : "_2_two.csv";
                 Assert.Equal(parts[0], sheet.Cells["E1"].Value);
                 Assert.Equal($"'{sheet.Name}'!$C${last}:$E${last}", serie.Series);
                 Assert.Equal($"'{sheet.Name}'!$C$15:$E$15", serie.XSeries);
-                Assert.Equal(serie.Series, package.Workbook.Names[parts[0] + "RANGE"].FullAddress);
-                Assert.Equal(serie.XSeries, package.Workbook.Names[parts[0] + "SERIES"].FullAddress);
+                Assert.Equal(serie.Series, package.Workbook.Names[name + "RANGE"].FullAddress);
+                Assert.Equal(serie.XSeries, package.Workbook.Names[name + "SERIES"].FullAddress);
                 if (last == 17)
                 {
                     Assert.Equal(1.5, sheet.Cells["C16"].Value);
