@@ -73,8 +73,8 @@ namespace AgentOutputCompiler
                     var to = worksheet.Dimension.End.Column;
                     // After 20 lines lineCounter is 21, so this selects row 20, the last.
                     lineCounter -= 1;
-                    var x = new ExcelAddress(lineCounter, startColumn, lineCounter, to);
-                    var y = new ExcelAddress(15, startColumn, 15, to);
+                    var values = new ExcelAddress(lineCounter, startColumn, lineCounter, to);
+                    var categories = new ExcelAddress(15, startColumn, 15, to);
 
                     // The first range supplies the plotted values and row 15 supplies the
                     // categories. Each range is named after its file.
@@ -82,8 +82,8 @@ namespace AgentOutputCompiler
                     // character that can't start one.
                     var name = Regex.Replace(file2.Name, @"^(?=[^\p{L}_])|[^\w.]", "_");
                     var serie = chart.Series.Add(
-                        package.Workbook.Names.Add($"{name}RANGE", worksheet.Cells[x.Address]),
-                        package.Workbook.Names.Add($"{name}SERIES", worksheet.Cells[y.Address])
+                        package.Workbook.Names.Add($"{name}RANGE", worksheet.Cells[values.Address]),
+                        package.Workbook.Names.Add($"{name}SERIES", worksheet.Cells[categories.Address])
                     );
                     serie.Header = $"{file2.Name} : {worksheet.Name}";
                 }
