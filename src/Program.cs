@@ -38,12 +38,12 @@ namespace AgentOutputCompiler
                 int fileCounter = 1;
                 foreach (var file in Directory.EnumerateFiles(".", "*.csv"))
                 {
-                    var file2 = new FileInfo(file);
+                    var fileInfo = new FileInfo(file);
                     var worksheet = package.Workbook.Worksheets.Add($"file {fileCounter++}");
 
                     // The file name goes in E1 before the CSV is read, so a CSV value in row 1,
                     // column 5 overwrites it.
-                    worksheet.Cells[1, 5].Value = file2.Name;
+                    worksheet.Cells[1, 5].Value = fileInfo.Name;
 
                     var text = File.ReadAllLines(file);
                     int lineCounter = 1;
@@ -80,12 +80,12 @@ namespace AgentOutputCompiler
                     // categories. Each range is named after its file.
                     // "_" stands for each character that a name can't hold, and goes before a first
                     // character that can't start one.
-                    var name = Regex.Replace(file2.Name, @"^(?=[^\p{L}_])|[^\w.]", "_");
+                    var name = Regex.Replace(fileInfo.Name, @"^(?=[^\p{L}_])|[^\w.]", "_");
                     var serie = chart.Series.Add(
                         package.Workbook.Names.Add($"{name}RANGE", worksheet.Cells[values.Address]),
                         package.Workbook.Names.Add($"{name}SERIES", worksheet.Cells[categories.Address])
                     );
-                    serie.Header = $"{file2.Name} : {worksheet.Name}";
+                    serie.Header = $"{fileInfo.Name} : {worksheet.Name}";
                 }
 
                 package.SaveAs(outputFile);
