@@ -27,8 +27,6 @@ namespace AgentOutputCompiler
 
             using (var package = new ExcelPackage())
             {
-                var ranges = new List<ExcelNamedRange>();
-                
                 // Added before any data sheet so the chart is the first tab.
                 var chartsWorksheet = package.Workbook.Worksheets.Add("Charts");
                 var chart = chartsWorksheet.Drawings.AddChart("TestChart", eChartType.LineMarkers);
