@@ -89,7 +89,7 @@ namespace AgentOutputCompiler
                 package.SaveAs(outputFile);
             }
 
-            // Opens the workbook with the program associated with .xlsx, through the shell.
+            // Opens the workbook with the program associated with .xlsx.
             Process.Start(new ProcessStartInfo(outputFile.FullName) { UseShellExecute = true });
         }
 
